@@ -281,6 +281,10 @@ namespace GnProtocolOverUsbHid
                     // the declared packet length; until then later reports keep appending at
                     // dataBytesReceived.
                     waitingForMorePacketData = responsePacket.Length > dataBytesReceived + GnpPacket.PacketHeaderLength;
+                    if (waitingForMorePacketData)
+                    {
+                        return;
+                    }
                 }
                 else
                 {
