@@ -84,15 +84,7 @@ GnpPacket Request(byte command, string data)
     return new GnpPacket { Type = GnpPacket.PacketType.Request, Command = command, Data = Encoding.ASCII.GetBytes(data) };
 }
 
-// Sends a packet to the host the way the device does: in input reports of a fixed length, the
-// last one padded with zeros.
 void SendToHost(GnpPacket packet)
 {
-    var bytes = GnpPacketSerializer.Serialize(packet);
-    for (int offset = 0; offset < bytes.Length; offset += InputReportLength)
-    {
-        var report = new byte[InputReportLength];
-        Array.Copy(bytes, offset, report, 0, Math.Min(InputReportLength, bytes.Length - offset));
-        collection.ReceiveInput(UsagePageGn, UsageGnData, report);
-    }
+    collection.ReceiveInput(UsagePageGn, UsageGnData, GnpPacketSerializer.Serialize(packet), InputReportLength);
 }

@@ -52,16 +52,22 @@ namespace UsbHidDeviceInterface.StandIn
         }
 
         /// <summary>
-        /// Delivers one input report, as the device sends it on the given usage.
+        /// Delivers bytes as the device sends them on the given usage: in input reports of the given
+        /// length, the last one padded with zeros.
         /// </summary>
-        public void ReceiveInput(int usagePage, int usage, byte[] report)
+        public void ReceiveInput(int usagePage, int usage, byte[] bytes, int reportLength)
         {
-            ValueArrayInputReceived?.Invoke(this, new HidValueArrayInputEventArgs
+            for (int offset = 0; offset < bytes.Length; offset += reportLength)
             {
-                MainUsagePage = MainUsagePage,
-                UsageInfo = new UsageInfo { UsagePage = usagePage, Usage = usage },
-                Value = report
-            });
+                var report = new byte[reportLength];
+                Array.Copy(bytes, offset, report, 0, Math.Min(reportLength, bytes.Length - offset));
+                ValueArrayInputReceived?.Invoke(this, new HidValueArrayInputEventArgs
+                {
+                    MainUsagePage = MainUsagePage,
+                    UsageInfo = new UsageInfo { UsagePage = usagePage, Usage = usage },
+                    Value = report
+                });
+            }
         }
     }
 }

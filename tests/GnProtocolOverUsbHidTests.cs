@@ -152,18 +152,9 @@ namespace GnProtocolOverUsbHidTests
             return new GnpPacket { Type = GnpPacket.PacketType.Response, SequenceNumber = sequenceNumber, Command = command, Data = data };
         }
 
-        /// <summary>
-        /// Sends a packet as the device does, in zero-padded input reports of the given length.
-        /// </summary>
         private void Deliver(GnpPacket packet, int reportLength)
         {
-            var bytes = GnpPacketSerializer.Serialize(packet);
-            for (int offset = 0; offset < bytes.Length; offset += reportLength)
-            {
-                var report = new byte[reportLength];
-                Array.Copy(bytes, offset, report, 0, Math.Min(reportLength, bytes.Length - offset));
-                collection.ReceiveInput(UsagePageGn, 0x01, report);
-            }
+            collection.ReceiveInput(UsagePageGn, 0x01, GnpPacketSerializer.Serialize(packet), reportLength);
         }
     }
 }
