@@ -43,6 +43,8 @@ namespace GnProtocolOverUsbHid
         private byte sequenceNumberForReply;
         private object sequenceNumberLock;
         private GnpPacket responsePacket;
+        // Kept apart from responsePacket, which the next input report replaces before the sender reads it.
+        private GnpPacket matchedResponsePacket;
         private IUsbHidDevice device;
 
         /// <summary>
@@ -172,8 +174,8 @@ namespace GnProtocolOverUsbHid
                 // TimeoutException is thrown below.
                 if (responseReceivedEvent.WaitOne(responseTimeoutMs))
                 {
-                    ConvertNackResponseToException(responsePacket);
-                    return responsePacket;
+                    ConvertNackResponseToException(matchedResponsePacket);
+                    return matchedResponsePacket;
                 }
             }
             finally
@@ -311,6 +313,7 @@ namespace GnProtocolOverUsbHid
                 // waiting sender; stale or foreign responses are dropped silently.
                 if (responsePacket.Type == GnpPacket.PacketType.Response && responsePacket.SequenceNumber == sequenceNumberForReply)
                 {
+                    matchedResponsePacket = responsePacket;
                     responseReceivedEvent.Set();
                 }
                 else if (responsePacket.Type == GnpPacket.PacketType.Event && GnProtocolEventPacketReceived != null)
@@ -367,6 +370,11 @@ namespace GnProtocolOverUsbHid
             {
                 gnProtocolSyncMutex.Close();
                 gnProtocolSyncMutex.Dispose();
+            }
+
+            if (responseReceivedEvent != null)
+            {
+                responseReceivedEvent.Dispose();
             }
         }
     }
