@@ -199,9 +199,7 @@ namespace GnProtocolOverUsbHid
 
             GnpNackException exception = null;
 
-            byte subcommand = packet.Data[0];
-
-            NackSubcommand nackValue = (NackSubcommand)subcommand;
+            NackSubcommand nackValue = (NackSubcommand)packet.Data[0];
             switch (nackValue)
             {
                 case NackSubcommand.NoErrorCode:
